@@ -84,6 +84,10 @@ namespace Selvadex.ActiveX
 
             // Add our signature descriptions to global static table
             var machineNameHTInfo = typeof(CryptoConfig).GetField("machineNameHT", BindingFlags.Static | BindingFlags.NonPublic);
+            // Mono's CryptoConfig has no such field; it maps these URIs itself, and those mappings
+            // take precedence.
+            if (machineNameHTInfo == null)
+                return;
             if (machineNameHTInfo.FieldType == typeof(System.Collections.Hashtable))
             {
                 var machineHT = (System.Collections.Hashtable)machineNameHTInfo.GetValue(null);
