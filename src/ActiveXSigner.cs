@@ -214,10 +214,11 @@ namespace Selvadex.ActiveX
             clsKey.DeleteSubKey("Control", false); 
  
             // Next open up InprocServer32 
-            clsKey.OpenSubKey("InprocServer32", true); 
+            Microsoft.Win32.RegistryKey inprocSvr32 = clsKey.OpenSubKey("InprocServer32", true); 
  
-            // And delete the CodeBase key, again not throwing if missing 
-            clsKey.DeleteSubKey("CodeBase", false); 
+            // And delete the CodeBase value, again not throwing if missing 
+            inprocSvr32.DeleteValue("CodeBase", false); 
+            inprocSvr32.Close(); 
  
             // Finally close the main key 
             clsKey.Close(); 
