@@ -13,7 +13,7 @@ namespace Selvadex.ActiveX.Tests
     /// </summary>
     public sealed class StoreFixture : IDisposable
     {
-        public const string Password = "test";
+        private const string Password = "test";
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "activexsigner-" + Guid.NewGuid().ToString("N"));
         public readonly X509Certificate2 Signer;
