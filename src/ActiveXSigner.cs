@@ -20,11 +20,13 @@ namespace Selvadex.ActiveX
         public ActiveXSigner()
         {
             AppDomain currentDomain = AppDomain.CurrentDomain;
+            currentDomain.AssemblyResolve -=
+                new ResolveEventHandler(currentDomain_AssemblyResolve);
             currentDomain.AssemblyResolve +=
                 new ResolveEventHandler(currentDomain_AssemblyResolve);
         }
 
-        private System.Reflection.Assembly currentDomain_AssemblyResolve(Object sender,
+        private static System.Reflection.Assembly currentDomain_AssemblyResolve(Object sender,
     ResolveEventArgs args)
         {
             return System.Reflection.Assembly.GetExecutingAssembly();

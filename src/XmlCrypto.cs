@@ -100,7 +100,7 @@ namespace Selvadex.ActiveX
                 // precedence over these classes.
                 foreach (var key in KnownSignatures.Keys)
                     if (!machineHT.ContainsKey(key))
-                        machineHT.Add(key, string.Format("Selvadex.ActiveX.{0}, ActiveXSigner", KnownSignatures[key]));
+                        machineHT.Add(key, string.Format("Selvadex.ActiveX.{0}, {1}", KnownSignatures[key], fullName));
             }
             else
             {
@@ -112,7 +112,7 @@ namespace Selvadex.ActiveX
                 }
                 foreach (var key in KnownSignatures.Keys)
                     if (!machineHT.ContainsKey(key))
-                        machineHT.Add(key, string.Format("Selvadex.ActiveX.{0}, ActiveXSigner", KnownSignatures[key]));
+                        machineHT.Add(key, string.Format("Selvadex.ActiveX.{0}, {1}", KnownSignatures[key], fullName));
             }
             _initDone = true;
         }
