@@ -87,8 +87,8 @@ namespace Selvadex.ActiveX
             dMethod.SetAttribute("Algorithm", XmlCrypto.SignatureAlgorithmUris[signatureAlgorithm].DigestMethod);
             // The digest URI is resolved through CryptoConfig, so only URIs it knows give a hash
             // object.
-            HashAlgorithm sha1 = CryptoConfig.CreateFromName(XmlCrypto.SignatureAlgorithmUris[signatureAlgorithm].DigestMethod) as HashAlgorithm;
-            byte[] certHash = sha1.ComputeHash(cert.RawData);
+            HashAlgorithm hashAlgorithm = CryptoConfig.CreateFromName(XmlCrypto.SignatureAlgorithmUris[signatureAlgorithm].DigestMethod) as HashAlgorithm;
+            byte[] certHash = hashAlgorithm.ComputeHash(cert.RawData);
             cDigest.AppendChild(owner.CreateElement("DigestValue", XmlDsigNamespaceUrl)).InnerText = Convert.ToBase64String(certHash);
             XmlElement issSer = result.AppendChild(owner.CreateElement("IssuerSerial", XADES_132_NS)) as XmlElement;
             issSer.AppendChild(owner.CreateElement("X509IssuerName", XmlDsigNamespaceUrl)).InnerText = cert.Issuer;
