@@ -121,10 +121,10 @@ namespace Selvadex.ActiveX
         /// Sign XMLDocument with X509Certificate2
         /// </summary>
         /// <param name="doc">document to be signed (out)</param>
-        /// <param name="digest">algorithm to be used</param>
+        /// <param name="signatureAlgorithm">algorithm to be used</param>
         /// <param name="cert">X509 certificate to be used</param>
         /// <param name="applyXAdESBES">whether or not to apply XAdES-BES signature</param>
-        internal void Sign(XmlDocument doc, SignatureAlgorithm digest, X509Certificate2 cert, bool applyXAdESBES)
+        internal void Sign(XmlDocument doc, SignatureAlgorithm signatureAlgorithm, X509Certificate2 cert, bool applyXAdESBES)
         {
             // Check that certificate has private key
             if (!cert.HasPrivateKey)
@@ -136,12 +136,12 @@ namespace Selvadex.ActiveX
             // Enable whitespaces preservation
             doc.PreserveWhitespace = true;
             // Create signature
-            XAdESBES xml = new XAdESBES(doc, digest);
+            XAdESBES xml = new XAdESBES(doc, signatureAlgorithm);
             // The private key needs to be an RSA key for the RSA signature methods set below.
             xml.SigningKey = cert.PrivateKey;
             // Add reference to the whole XML document
             Reference xmlRef = new Reference("");
-            xmlRef.DigestMethod = SignatureAlgorithmUris[digest].DigestMethod;
+            xmlRef.DigestMethod = SignatureAlgorithmUris[signatureAlgorithm].DigestMethod;
             // This must be the first reference, because ApplyXAdESBES gives References[0] the Id
             // that DataObjectFormat points to.
             xml.AddReference(xmlRef);
@@ -151,7 +151,7 @@ namespace Selvadex.ActiveX
             KeyInfo keyInfo = new KeyInfo();
             keyInfo.AddClause(new KeyInfoX509Data(cert));
             xml.KeyInfo = keyInfo;
-            xml.SignedInfo.SignatureMethod = SignatureAlgorithmUris[digest].SignatureMethod;
+            xml.SignedInfo.SignatureMethod = SignatureAlgorithmUris[signatureAlgorithm].SignatureMethod;
 
             // Apply XAdES-BES
             if (applyXAdESBES)
