@@ -165,13 +165,13 @@ namespace Selvadex.ActiveX
         }
     }
 
+    /// <summary>
+    /// Option bits for IObjectSafety that the component reports to the browser host.
+    /// </summary>
     [Serializable]
     [ComVisible(true)]
     internal enum ObjectSafetyOptions
     {
-        /// <summary>
-        /// Option bits for IObjectSafety that the component reports to the browser host.
-        /// </summary>
         INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001,
         INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002,
         INTERFACE_USES_DISPEX = 0x00000004,
